@@ -93,4 +93,12 @@ namespace CSVImport.ManageAddressBookService {
         
         public string Value;
     }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("WsdlPlus", "1.0.0.0")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://domains.live.com/Service/ManageAddressBook/V1.0")]
+    public enum DomainAuthType {
+        
+        PassportTicket,
+    }
 }
