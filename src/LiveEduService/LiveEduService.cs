@@ -125,7 +125,7 @@ namespace LiveEduService
                 else
                 {
                     livedomain = new ManageDomain2();
-                    livedomain.Url = "https://domains.live.com/service/managedomain2.asmx";
+                    livedomain.Url = ConfigurationManager.AppSettings["manageDomainUrl"];
                     livedomain.ManageDomain2AuthorizationValue = new ManageDomain2Authorization();
                     String loginurl;
                     String authrequest;
@@ -177,7 +177,7 @@ namespace LiveEduService
                 Message.IsBodyHtml = true;
                 Message.Body = oldEmailBody;
                 SmtpClient Smtp = new SmtpClient(mailsrv);
-                Smtp.UseDefaultCredentials = true;
+                Smtp.Credentials = CredentialCache.DefaultNetworkCredentials;
                 Smtp.Send(Message);
             }
             catch { }
@@ -483,7 +483,7 @@ namespace LiveEduService
                 Message.IsBodyHtml = true;
                 Message.Body = getErrorsBody();
                 SmtpClient Smtp = new SmtpClient(mailsrv);
-                Smtp.UseDefaultCredentials = true;
+                Smtp.Credentials = CredentialCache.DefaultNetworkCredentials;
                 Smtp.Send(Message);
             }
             catch { }
