@@ -68,7 +68,7 @@ void Soap(HttpListenerContext context, XDocument request)
         .ToDictionary(p => p.Elements().First(e => e.Name.LocalName == "Name").Value, p => p.Elements().FirstOrDefault(e => e.Name.LocalName == "Value")?.Value));
     var ns = call.Name.Namespace;
     var content = error != null
-        ? new XElement(soap + "Fault", new XElement("faultcode", "soap:Server"), new XElement("faultstring", error))
+        ? new XElement(soap + "Fault", new XElement("faultcode", "soap:Server"), new XElement("faultstring", error), new XElement("detail"))
         : new XElement(ns + (operation + "Response"), result == null ? null : new XElement(ns + (operation + "Result"), result));
     Reply(context, error == null ? 200 : 500, "text/xml; charset=utf-8",
         new XElement(soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", soap), new XElement(soap + "Body", content)).ToString());
