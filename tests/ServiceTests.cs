@@ -34,12 +34,15 @@ namespace LiveEduService.Tests
         {
             AddExternalStudent(1, "Olga", "Ivanova", "");
             AddExternalStudent(2, "Petr", "Sidorov", "");
+            Func<string[]> copied = () => Sql("internalsqlCS", "SELECT UnicID FROM Students ORDER BY UnicID").Rows.Cast<DataRow>().Select(r => (string)r[0]).ToArray();
             LiveEduService service = new LiveEduService();
             Call(service, "OnStart", new object[] { new string[0] });
-            for (int i = 0; i < 300 && Sql("internalsqlCS", "SELECT UnicID FROM Students").Rows.Count < 2; i++) Thread.Sleep(100);
+            for (int i = 0; i < 300 && copied().Length < 2; i++) Thread.Sleep(100);
+            Assert.Equal(new[] { "1", "2" }, copied());
             Call(service, "_timer_Elapsed", null, null);
             Call(service, "OnStop");
-            Assert.Equal(new[] { "1", "2" }, Sql("internalsqlCS", "SELECT UnicID FROM Students ORDER BY UnicID").Rows.Cast<DataRow>().Select(r => (string)r[0]));
+            Assert.Equal(new[] { "1", "2" }, copied());
+            Assert.False(((System.Timers.Timer)typeof(LiveEduService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Enabled);
         }
 
         [Fact]
