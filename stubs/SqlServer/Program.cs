@@ -76,17 +76,21 @@ void Rpc(BinaryWriter w, SqliteConnection db, byte[] d)
             p += 1 + d[p] * 2 + 1;
             byte type = d[p++];
             object value;
-            if (type == 0xE7) // NVARCHAR: max length, collation, then the value (PLP when the max length is 0xFFFF)
+            if (type == 0xE7 && BitConverter.ToUInt16(d, p) == 0xFFFF) // NVARCHAR(MAX): collation, then PLP chunks
             {
-                bool plp = BitConverter.ToUInt16(d, p) == 0xFFFF;
-                p += 7;
+                long total = BitConverter.ToInt64(d, p + 7);
+                p += 15;
                 var text = new MemoryStream();
-                long length = plp ? BitConverter.ToInt64(d, p) : BitConverter.ToUInt16(d, p);
-                p += plp ? 8 : 2;
-                if (plp && length != -1) for (int chunk; (chunk = BitConverter.ToInt32(d, p)) != 0; p += chunk) { p += 4; text.Write(d, p, chunk); }
-                else if (!plp && length != 0xFFFF) { text.Write(d, p, (int)length); p += (int)length; }
-                p += plp && length != -1 ? 4 : 0;
-                value = length == -1 || length == 0xFFFF ? null : Encoding.Unicode.GetString(text.ToArray());
+                for (int chunk; total != -1 && (chunk = BitConverter.ToInt32(d, p)) != 0; p += 4 + chunk) text.Write(d, p + 4, chunk);
+                p += total != -1 ? 4 : 0;
+                value = total == -1 ? null : Encoding.Unicode.GetString(text.ToArray());
+            }
+            else if (type == 0xE7) // NVARCHAR: max length, collation, then length and value
+            {
+                int length = BitConverter.ToUInt16(d, p + 7);
+                p += 9;
+                value = length == 0xFFFF ? null : Encoding.Unicode.GetString(d, p, length);
+                p += length == 0xFFFF ? 0 : length;
             }
             else if (type == 0x26 || type == 0x68) // INTN, BITN: max length, then length and value
             {
