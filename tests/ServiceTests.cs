@@ -20,6 +20,7 @@ namespace LiveEduService.Tests
     public class ServiceTests
     {
         static readonly string MailFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.run/mail/new");
+        static readonly string EventFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.run/eventlog/Application");
 
         public ServiceTests()
         {
@@ -48,11 +49,13 @@ namespace LiveEduService.Tests
         [Fact]
         public void AliasesAreTransliteratedAndClashesOfNewStudentsMoveOn()
         {
+            LiveEduService service = new LiveEduService();
+            Assert.DoesNotContain(EventsDuring(() => Call(service, "_timer_Elapsed", null, null)), entry => entry.Contains("EntryType: 1"));
             Sql("internalsqlCS", "INSERT INTO Students (StudentGUID, FirstName, LastName, Email, Password, UnicID, IsCreated) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
                 Guid.NewGuid().ToString(), "Ivan", "Petrov", "ivan.petrov@school.example", "Created1", "10", true);
             AddExternalStudent(11, "Иван", "Петров", "");
             AddExternalStudent(12, "Иван", "Петров", "Given123");
-            Call(new LiveEduService(), "_timer_Elapsed", null, null);
+            Call(service, "_timer_Elapsed", null, null);
             DataTable students = Sql("internalsqlCS", "SELECT UnicID, Email, Password FROM Students ORDER BY UnicID");
             Assert.Equal(new[] { "ivan.petrov@school.example", "petrov.iva@school.example", "petrov.ivan@school.example" }, students.Rows.Cast<DataRow>().Select(r => r["Email"]));
             Assert.Equal(new object[] { "Created1", 8, "Given123" }, new object[] { students.Rows[0]["Password"], ((string)students.Rows[1]["Password"]).Length, students.Rows[2]["Password"] });
@@ -61,14 +64,19 @@ namespace LiveEduService.Tests
         [Fact]
         public void MailboxesAreCreatedThroughTheDomainServiceWithRefusalsLogged()
         {
+            LiveEduService service = new LiveEduService();
+            Assert.Contains(EventsDuring(() => Call(service, "_livetimer_Elapsed", null, null)), entry => entry.Contains("Successfully created 0 mailboxes"));
             AddStudent(21, "anna.smith@school.example", "anna@old.example");
             AddStudent(22, "boris.popov@other.example", null);
-            LiveEduService service = new LiveEduService();
             Set(service, "passwordAdm", "wrong");
             Call(service, "_livetimer_Elapsed", null, null);
             Assert.Equal(0, Sql("internalsqlCS", "SELECT UnicID FROM Students WHERE IsCreated = 1").Rows.Count);
             Set(service, "passwordAdm", ConfigurationManager.AppSettings["livePassword"]);
+            // two ticks at once, as when a run outlasts the timer's interval
+            Thread other = new Thread(() => Call(service, "_livetimer_Elapsed", null, null));
+            other.Start();
             Call(service, "_livetimer_Elapsed", null, null);
+            other.Join();
             AssertCreatedAndLogged("21", "22", "is not in the domain school.example");
             Assert.Contains(Directory.GetFiles(MailFolder), f => File.ReadAllText(f).Contains("To: anna@old.example"));
         }
@@ -126,6 +134,13 @@ namespace LiveEduService.Tests
             DataTable log = Sql("externalsqlCS", "SELECT StudentID, IsError, Message FROM SyncLog ORDER BY StudentID");
             Assert.Equal(new object[] { int.Parse(created), false, int.Parse(refused), true }, new[] { log.Rows[0][0], log.Rows[0][1], log.Rows[1][0], log.Rows[1][1] });
             Assert.Contains(refusal, (string)log.Rows[1]["Message"]);
+        }
+
+        static string[] EventsDuring(Action action)
+        {
+            string[] before = Directory.GetFiles(EventFolder);
+            action();
+            return Directory.GetFiles(EventFolder).Except(before).Select(File.ReadAllText).ToArray();
         }
 
         static void AddExternalStudent(int id, string firstName, string lastName, string password)

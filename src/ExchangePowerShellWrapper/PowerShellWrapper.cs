@@ -57,7 +57,7 @@ namespace ExchangePowerShellWrapper
 
         public void CloseRunspace()
         {
-            runspace.Close();
+            if (runspace != null) runspace.Close();
         }
 
         private static SecureString ToSecureString(string value)

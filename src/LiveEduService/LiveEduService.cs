@@ -7,6 +7,7 @@ using System.Collections;
 using System.Text;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Threading;
 using System.Timers;
 using System.Data.SqlClient;
 using System.Net;
@@ -77,6 +78,8 @@ namespace LiveEduService
         private string ussymbols = "a,b,v,g,d,e,yo,zh,z,i,y,k,l,m,n,o,p,r,s,t,u,f,h,c,ch,sh,sch,,y,,e,yu,ya,A,B,V,G,D,E,Yo,Zh,Z,I,Y,K,L,M,N,O,P,R,S,T,U,F,H,C,Ch,Sh,Sch,,Y,,E,Yu,Ya";
 
         private SqlConnection externalCNN;
+        private readonly object syncLock = new object();
+        private readonly object liveLock = new object();
 
         #endregion
         #region Constructor and timer event handlers
@@ -107,7 +110,15 @@ namespace LiveEduService
 
         private void _livetimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            CreateLiveMailboxes();
+            if (!Monitor.TryEnter(liveLock)) return;
+            try
+            {
+                CreateLiveMailboxes();
+            }
+            finally
+            {
+                Monitor.Exit(liveLock);
+            }
         }
 
         private void CreateLiveMailboxes()
@@ -156,15 +167,18 @@ namespace LiveEduService
                     }
 
                 }
-                int res = da.Update(dt.GetChanges());
+                int res = da.Update(dt);
                 LogEvent(String.Format("Successfully created {0} mailboxes", res), EventLogEntryType.Information);
-                if (usePowerShell) pWrapper.CloseRunspace();
-                externalCNN.Close();
 
             }
             catch (Exception ex)
             {
                 LogEvent(ex.Message, EventLogEntryType.Error);
+            }
+            finally
+            {
+                if (usePowerShell && pWrapper != null) pWrapper.CloseRunspace();
+                if (externalCNN != null) externalCNN.Close();
             }
         }
 
@@ -191,6 +205,7 @@ namespace LiveEduService
         /// </summary>
         private void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (!Monitor.TryEnter(syncLock)) return;
             try
             {
                 SyncUsersToInternalDB();
@@ -199,6 +214,10 @@ namespace LiveEduService
             catch (Exception ex)
             {
                 LogEvent(ex.Message, EventLogEntryType.Error);
+            }
+            finally
+            {
+                Monitor.Exit(syncLock);
             }
         }
 
@@ -249,7 +268,7 @@ namespace LiveEduService
                         }
                     }
                 }
-                da.Update(dt.GetChanges());
+                da.Update(dt);
             }
             catch (Exception ex)
             {
