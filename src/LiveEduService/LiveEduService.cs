@@ -161,7 +161,7 @@ namespace LiveEduService
                 {
                     dt.Rows[i]["IsCreated"] = CreateMailBox(dt.Rows[i]["FirstName"].ToString(), dt.Rows[i]["LastName"].ToString(), dt.Rows[i]["Email"].ToString(), dt.Rows[i]["UnicID"].ToString(), dt.Rows[i]["Password"].ToString(), usePowerShell);
                     if (isOldEmailEnabled)
-                        if(dt.Rows[i]["OldEmail"] != null)
+                        if(dt.Rows[i]["OldEmail"].ToString() != "")
                     {
                         SendOldEmailNotification(dt.Rows[i]["OldEmail"].ToString());
                     }
@@ -194,7 +194,10 @@ namespace LiveEduService
                 Smtp.Credentials = CredentialCache.DefaultNetworkCredentials;
                 Smtp.Send(Message);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogEvent(ex.Message, EventLogEntryType.Error);
+            }
         }
 
         
@@ -309,25 +312,31 @@ namespace LiveEduService
 
             SqlConnection cnn = new System.Data.SqlClient.SqlConnection(internalsqlCS);
             cnn.Open();
-            foreach (DataRow dr in dt.Rows)
+            try
             {
-                if (!CheckUser(dr["StudentID"].ToString()))
+                foreach (DataRow dr in dt.Rows)
                 {
-                    Guid newUserId = Guid.NewGuid();
-                    String query = @"INSERT INTO Students (StudentGUID, FirstName, LastName,Password, OldEmail,UnicID) VALUES (@StudentGUID,@FirstName,@LastName,@Password,@OldEmail,@UnicID)";
-                    SqlCommand cmd = new SqlCommand(query, cnn);
-                    cmd.Parameters.AddWithValue("@StudentGUID", newUserId.ToString());
-                    cmd.Parameters.AddWithValue("@FirstName", Convert.ToString(dr["FirstName"]));
-                    cmd.Parameters.AddWithValue("@LastName", Convert.ToString(dr["LastName"]));
-                    cmd.Parameters.AddWithValue("@Password", Convert.ToString(dr["Password"]));
-                    cmd.Parameters.AddWithValue("@OldEmail", Convert.ToString(dr["OldEmail"]));
-                    cmd.Parameters.AddWithValue("@UnicID", Convert.ToString(dr["StudentID"]));
-                    cmd.ExecuteNonQuery();
-                    cmd.Dispose();
+                    if (!CheckUser(dr["StudentID"].ToString()))
+                    {
+                        Guid newUserId = Guid.NewGuid();
+                        String query = @"INSERT INTO Students (StudentGUID, FirstName, LastName,Password, OldEmail,UnicID) VALUES (@StudentGUID,@FirstName,@LastName,@Password,@OldEmail,@UnicID)";
+                        SqlCommand cmd = new SqlCommand(query, cnn);
+                        cmd.Parameters.AddWithValue("@StudentGUID", newUserId.ToString());
+                        cmd.Parameters.AddWithValue("@FirstName", Convert.ToString(dr["FirstName"]));
+                        cmd.Parameters.AddWithValue("@LastName", Convert.ToString(dr["LastName"]));
+                        cmd.Parameters.AddWithValue("@Password", Convert.ToString(dr["Password"]));
+                        cmd.Parameters.AddWithValue("@OldEmail", Convert.ToString(dr["OldEmail"]));
+                        cmd.Parameters.AddWithValue("@UnicID", Convert.ToString(dr["StudentID"]));
+                        cmd.ExecuteNonQuery();
+                        cmd.Dispose();
+                    }
                 }
             }
-            cnn.Close();
-            cnn.Dispose();
+            finally
+            {
+                cnn.Close();
+                cnn.Dispose();
+            }
         }
 
         private bool CheckUser(string userUnicID)
@@ -349,7 +358,7 @@ namespace LiveEduService
             }
             catch
             {
-                return false;
+                return true;
             }
         }
 
@@ -444,10 +453,10 @@ namespace LiveEduService
                     res = lastnameres + '.' + nameres;
                     break;
                 case 2:
-                    res = lastnameres + '.' + nameres.Substring(0, 3);
+                    res = lastnameres + '.' + nameres.Substring(0, Math.Min(3, nameres.Length));
                     break;
                 case 3:
-                    res = nameres.Substring(0, 3) + "." + lastnameres;
+                    res = nameres.Substring(0, Math.Min(3, nameres.Length)) + "." + lastnameres;
                     break;
                 case 4:
                     res = nameres + lastnameres;
@@ -505,7 +514,10 @@ namespace LiveEduService
                 Smtp.Credentials = CredentialCache.DefaultNetworkCredentials;
                 Smtp.Send(Message);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogEvent(ex.Message, EventLogEntryType.Error);
+            }
         }
 
      
@@ -561,9 +573,9 @@ namespace LiveEduService
 
                 return temp;
             }
-            catch
+            catch (Exception ex)
             {
-                return "";
+                return ex.Message;
             }
         }
 
@@ -575,7 +587,10 @@ namespace LiveEduService
                 cmd.ExecuteNonQuery();
                 cmd.Dispose();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogEvent(ex.Message, EventLogEntryType.Error);
+            }
         }
 
         /// <summary>
@@ -633,6 +648,7 @@ namespace LiveEduService
 
             bool def = (_timer == null);
             if (!def) LogEvent("1 timer not null", EventLogEntryType.Information);
+            else throw new Exception(errorMessage);
             _timer.Start();
 
             LogEvent("Second start", EventLogEntryType.Information);
