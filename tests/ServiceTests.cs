@@ -67,7 +67,7 @@ namespace LiveEduService.Tests
             LiveEduService service = new LiveEduService();
             Assert.Contains(EventsDuring(() => Call(service, "_livetimer_Elapsed", null, null)), entry => entry.Contains("Successfully created 0 mailboxes"));
             AddStudent(21, "anna.smith@school.example", "anna@old.example");
-            AddStudent(22, "boris.popov@other.example", null);
+            AddStudent(22, "boris.popov@other.example", "boris@old.example");
             Set(service, "passwordAdm", "wrong");
             Call(service, "_livetimer_Elapsed", null, null);
             Assert.Equal(0, Sql("internalsqlCS", "SELECT UnicID FROM Students WHERE IsCreated = 1").Rows.Count);
@@ -79,6 +79,7 @@ namespace LiveEduService.Tests
             other.Join();
             AssertCreatedAndLogged("21", "22", "is not in the domain school.example");
             Assert.Contains(Directory.GetFiles(MailFolder), f => File.ReadAllText(f).Contains("To: anna@old.example"));
+            Assert.DoesNotContain(Directory.GetFiles(MailFolder), f => File.ReadAllText(f).Contains("To: boris@old.example"));
         }
 
         [Fact]

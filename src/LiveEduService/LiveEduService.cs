@@ -160,7 +160,7 @@ namespace LiveEduService
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
                     dt.Rows[i]["IsCreated"] = CreateMailBox(dt.Rows[i]["FirstName"].ToString(), dt.Rows[i]["LastName"].ToString(), dt.Rows[i]["Email"].ToString(), dt.Rows[i]["UnicID"].ToString(), dt.Rows[i]["Password"].ToString(), usePowerShell);
-                    if (isOldEmailEnabled)
+                    if (isOldEmailEnabled && Convert.ToBoolean(dt.Rows[i]["IsCreated"]))
                         if(dt.Rows[i]["OldEmail"].ToString() != "")
                     {
                         SendOldEmailNotification(dt.Rows[i]["OldEmail"].ToString());
