@@ -289,18 +289,18 @@ namespace LiveEduService
 
         private static string RemoveExtendedSymbols(string input)
         {
-            string regex = input;
-            int regexlength = 0;
-            while (regexlength < regex.Length)
+            string result = input;
+            int position = 0;
+            while (position < result.Length)
             {
-                if ("qwertyuiopasdfghjklzxcvbnmQWERTYUIOPASDFGHJKLZXCVBNM".IndexOf(regex[regexlength]) < 0) //Cимвол не латинская буква
+                if ("qwertyuiopasdfghjklzxcvbnmQWERTYUIOPASDFGHJKLZXCVBNM".IndexOf(result[position]) < 0) //Cимвол не латинская буква
                 {
-                    regex = regex.Remove(regexlength, 1);
+                    result = result.Remove(position, 1);
                 }
-                else regexlength++;
+                else position++;
             }
             
-            return regex;
+            return result;
         }
 
         private void SyncUsersToInternalDB()
