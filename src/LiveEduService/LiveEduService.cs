@@ -242,7 +242,7 @@ namespace LiveEduService
                         String e = dt.Rows[i]["Email"].ToString().ToLower();
                         if (e == "") e = NewAlias(dt.Rows[i]["FirstName"].ToString(), dt.Rows[i]["LastName"].ToString(), 1);
                         dt.Rows[i]["Email"] = e;
-                        emailTable[e] = Convert.ToInt32(emailTable[e.ToString()]) + 1;
+                        emailTable[e] = Convert.ToInt32(emailTable[e]) + 1;
                     }
                     for (int i = 0; i < dt.Rows.Count; i++)
                     {
@@ -486,7 +486,7 @@ namespace LiveEduService
                 }
                 else
                 {
-                    String res = livedomain.CreateMember(email, password, false, name, lastname, "1049");
+                    livedomain.CreateMember(email, password, false, name, lastname, "1049");
 
                     ExecuteQuery(deleteQuery.Replace("%IDTEMPLATE%", studentId));
                     ExecuteQuery(updateQuery.Replace("%IDTEMPLATE%", studentId));
@@ -646,8 +646,7 @@ namespace LiveEduService
 
             LogEvent("Im not mad!!", EventLogEntryType.Information);
 
-            bool def = (_timer == null);
-            if (!def) LogEvent("1 timer not null", EventLogEntryType.Information);
+            if (_timer != null) LogEvent("1 timer not null", EventLogEntryType.Information);
             else throw new Exception(errorMessage);
             _timer.Start();
 
